@@ -11,7 +11,6 @@ namespace RoR2
 {
     public enum BodyIndex
     {
-        None = -1,
     }
 
     // Runs its callbacks once the resource it stands for is made available

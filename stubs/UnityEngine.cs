@@ -158,7 +158,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off,
-        On,
+        On = 1,
     }
 }
