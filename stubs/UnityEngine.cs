@@ -149,7 +149,10 @@ namespace UnityEngine
             if (!assets.TryGetValue(name, out Object asset))
                 return null;
 
-            return (assets[name] = asset ?? new T { name = Path.GetFileNameWithoutExtension(name.Replace('\\', '/')) }) as T;
+            if (asset == null)
+                assets[name] = asset = new T { name = Path.GetFileNameWithoutExtension(name.Replace('\\', '/')) };
+
+            return asset as T;
         }
     }
 }
