@@ -119,12 +119,12 @@ namespace CloneCommando
         private static void BodyCatalogInit()
         {
             // Keep SkinDef.Awake from running while our skins are being built
-            MethodInfo? addr = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo? skinDefAwake = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
             // The hook has to be in place before ScriptableObject.CreateInstance<SkinDef> runs,
             // because CreateInstance calls Awake straight away, while the skin's fields are still
             // empty.
             MonoMod.RuntimeDetour.HookGen.HookEndpointManager.Add(
-                addr, (Action<Action<SkinDef>, SkinDef>)Nothing);
+                skinDefAwake, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
             // Rex is added before Cody, so Rex ends up with the lower skin index. Swapping these
             // calls swaps the order of the two skins in the list.
@@ -136,7 +136,7 @@ namespace CloneCommando
             // throws past its own catch, this line is never reached and Awake stays replaced, but
             // both skin methods catch every exception themselves.
             MonoMod.RuntimeDetour.HookGen.HookEndpointManager.Remove(
-                addr, (Action<Action<SkinDef>, SkinDef>)Nothing);
+                skinDefAwake, (Action<Action<SkinDef>, SkinDef>)Nothing);
             // Back to normal
         }
 
